@@ -12,7 +12,7 @@ namespace ftp_directory
     {
         /// <summary>
         /// Reads -name=value arguments, logs the masked command line, then writes one CSV row per
-        /// listing entry to ftp-directory.csv.
+        /// listing entry to the -f file, or else ftp-directory.csv.
         /// </summary>
         private static void Main(string[] args)
         {
@@ -26,8 +26,8 @@ namespace ftp_directory
             for (int i = 0; i < args.Length; i++)
             {
                 String arg = args[i];
-                // Only the text between the first and second '=' is kept as the value.
-                String[] split = arg.Split('=');
+                // All the text after the first '=' is kept as the value.
+                String[] split = arg.Split(new[] { '=' }, 2);
                 if (split.Length > 1)
                 {
                     // Only the second character of the name picks the option, so "-s" and
@@ -78,7 +78,7 @@ namespace ftp_directory
 
             // Every occurrence of the password text in the command line is masked before it is
             // logged.
-            if (passWord != null) nArgs = nArgs.Replace(passWord, "****");
+            if (!String.IsNullOrEmpty(passWord)) nArgs = nArgs.Replace(passWord, "****");
             logger.WriteLog(nArgs);
 
             if ((server == null) || (userName == null) || (passWord == null) || (satinPath == null) || (ftpDirectory == null))
@@ -117,8 +117,8 @@ namespace ftp_directory
                     @"^(?<dir>[\-ld])(?<permission>[\-rwx]{9})\s+(?<filecode>\d+)\s+(?<owner>\w+)\s+(?<group>\w+)\s+(?<size>\d+)\s+(?<month>\w{3})\s+(?<day>\d{1,2})\s+(?<timeyear>[\d:]{4,5})\s+(?<filename>(.*))$";
                 if (buffer.Length > 0)
                 {
-                    // Created in the working directory, not under satinPath.
-                    var sw = new StreamWriter(File.Create("ftp-directory.csv"));
+                    // Without -f, created in the working directory, not under satinPath.
+                    var sw = new StreamWriter(File.Create(outputFile ?? "ftp-directory.csv"));
                     foreach (var line in buffer)
                     {
                         if (line.Length>0)
@@ -149,7 +149,7 @@ namespace ftp_directory
                             }
                             else
                             {
-                                sw.WriteLine("\"" + filename + "\"," + timeyear + "/" + months[month.ToLower()].ToString("00") + "/" + day + ",00:00,"+size);
+                                sw.WriteLine("\"" + filename + "\"," + timeyear + "/" + months[month.ToLower()].ToString("00") + "/" + int.Parse(day).ToString("00") + ",00:00,"+size);
                             }
                         }
                       

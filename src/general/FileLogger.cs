@@ -52,20 +52,20 @@ namespace general
                 {
                     Directory.CreateDirectory(filepath + "log");
                 }
-                // The file is reopened in append mode on each call.
-                sw = new StreamWriter(File.Open(filepath + "log\\" + this.logFileName, FileMode.Append));
+                // The file is reopened in append mode on each call, but with Overwrite the first
+                // call starts it afresh.
+                sw = new StreamWriter(File.Open(filepath + "log\\" + this.logFileName, overwrite ? FileMode.Create : FileMode.Append));
+                overwrite = false;
                 sw.WriteLine(logtext);
                 Console.WriteLine(logtext);
                 sw.Close();
 
-                // Negative levels also go to error.txt, so such lines appear in both files and
-                // twice on the console.
+                // Negative levels also go to error.txt, so such lines appear in both files.
                 if (ErrorLevel < 0)
                 {
 
                     sw = new StreamWriter(File.Open(filepath + "log\\error.txt", FileMode.Append));
                     sw.WriteLine(logtext);
-                    Console.WriteLine(logtext);
                     sw.Close();
                 }
             }
@@ -93,7 +93,7 @@ namespace general
         {
             string path = Assembly.GetExecutingAssembly().Location;
             // "C:\app\tool.exe" yields "C:\app", with no trailing backslash.
-            int pos = path.LastIndexOf('\\');
+            int pos = path.LastIndexOf(Path.DirectorySeparatorChar);
             return path.Substring(0, pos);
         }
 	}
