@@ -88,6 +88,7 @@ namespace ftp_directory
                 return;
             }
 
+            StreamWriter sw = null;
             try
             {
                 var ftpClient = new ftp_put.FtpClient(server, userName, passWord, "directory", satinPath);
@@ -118,7 +119,7 @@ namespace ftp_directory
                 if (buffer.Length > 0)
                 {
                     // Without -f, created in the working directory, not under satinPath.
-                    var sw = new StreamWriter(File.Create(outputFile ?? "ftp-directory.csv"));
+                    sw = new StreamWriter(File.Create(outputFile ?? "ftp-directory.csv"));
                     foreach (var line in buffer)
                     {
                         if (line.Length>0)
@@ -163,6 +164,7 @@ namespace ftp_directory
                 // Any failure, including a parse error, ends the run here and skips the success
                 // message.
                 logger.WriteLog("Error receiving file " + e.Message);
+                if (sw != null) sw.Close();
                 return;
             }
 
