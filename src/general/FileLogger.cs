@@ -71,10 +71,6 @@ namespace general
             }
             catch (Exception e)
             {
-                string logdate = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
-                string logtext = logdate + " " + source + "! [" + ErrorLevel + "] " + message;
-
-
                 // This file sits directly in filepath, outside the log folder, so it can still be
                 // written when that folder cannot be created.
                 sw = new StreamWriter(File.Open(filepath + this.logFileName, FileMode.Append));
