@@ -128,11 +128,6 @@ namespace ftp_directory
                             Match m = regex.Match(line);
 
 
-                            string dir = m.Groups["dir"].ToString();
-                            string permission = m.Groups["permission"].ToString();
-                            string filecode = m.Groups["filecode"].ToString();
-                            string owner = m.Groups["owner"].ToString();
-                            string group = m.Groups["group"].ToString();
                             string size = m.Groups["size"].ToString();
                             string month = m.Groups["month"].ToString();
                             string timeyear = m.Groups["timeyear"].ToString();
