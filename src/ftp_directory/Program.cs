@@ -138,9 +138,7 @@ namespace ftp_directory
                             // written as 00:00.
                             if (timeyear.Contains(":"))
                             {
-                                var year = DateTime.Now.Year;
-                                var fyear = year.ToString();
-                                sw.WriteLine("\"" + filename + "\"," + fyear + "/" + months[month.ToLower()].ToString("00") + "/" + int.Parse(day).ToString("00")+","+timeyear+","+size);
+                                sw.WriteLine("\"" + filename + "\"," + DateTime.Now.Year + "/" + months[month.ToLower()].ToString("00") + "/" + int.Parse(day).ToString("00")+","+timeyear+","+size);
 
                             }
                             else
